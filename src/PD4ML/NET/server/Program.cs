@@ -107,9 +107,9 @@ byte[] Convert(byte[] html, Func<string, string?> q) {
     };
 }
 
-string Env(string name, string? dflt) {
+string? Env(string name, string? dflt) {
     string? v = Environment.GetEnvironmentVariable(name);
-    return string.IsNullOrEmpty(v) ? dflt! : v;
+    return string.IsNullOrEmpty(v) ? dflt : v;
 }
 int EnvInt(string name, int dflt) { string? v = Env(name, null); return v == null ? dflt : int.Parse(v.Trim()); }
 long EnvLong(string name, long dflt) { string? v = Env(name, null); return v == null ? dflt : long.Parse(v.Trim()); }
