@@ -98,7 +98,7 @@ byte[] Convert(byte[] html, Func<string, string?> q) {
     else if ("headings".Equals(q("bookmarks"), StringComparison.OrdinalIgnoreCase)) pd4.GenerateBookmarksFromHeadings(true);
 
     pd4.ReadHTML(html, q("base"), q("encoding"));
-    return ((q("format") ?? "pdf").ToLowerInvariant()) switch {
+    return (q("format") ?? "pdf").ToLowerInvariant() switch {
         "docx" => pd4.WriteDOCX(),
         "rtf" => pd4.WriteRTF(false),
         "pdfa" => pd4.WritePDF(PdfSpec.PDF_1_7.Combine(PdfSpec.PDFA_1B)),
